@@ -2272,6 +2272,8 @@ public class Game : MonoBehaviour
 
     public void UISetExtremeMode()
     {
+        GameMode = 1;
+        BestScoreText.text = BestScore().ToString() + "%";
     }
 
     public void UIOpenSkins()

@@ -1,0 +1,19 @@
+public enum Events
+{
+    Launched,
+    Died,
+    StartLevel,
+    ExitLevel,
+    Nickname,
+    Purchased,
+    RewardShown,
+    RewardClosed,
+    Rewarded,
+    InterstitialShown,
+    InterstitialClosed,
+    RateYes,
+    RateNever,
+    RateLater,
+    ChangeControl,
+    Feedback
+}

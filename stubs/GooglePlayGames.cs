@@ -1,0 +1,108 @@
+// Stand-in for Google Play Games (GooglePlayGames, GooglePlayGames.BasicApi), a sign-in and leaderboard service that
+// is not rebuilt: sign-in succeeds; reported scores and achievements are kept in memory; LoadScores answers with
+// the best kept score of that board, or none; ShowLeaderboardUI prints the board.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GooglePlayGames.BasicApi;
+using UnityEngine;
+using UnityEngine.SocialPlatforms;
+
+namespace GooglePlayGames
+{
+    public class PlayGamesPlatform : ISocialPlatform, ILocalUser
+    {
+        readonly Dictionary<string, List<long>> boards = new Dictionary<string, List<long>>();
+        readonly HashSet<string> achievements = new HashSet<string>();
+
+        public static PlayGamesPlatform Instance { get; } = new PlayGamesPlatform();
+
+        public static bool DebugLogEnabled { get; set; }
+
+        public static PlayGamesPlatform Activate()
+        {
+            Social.Active = Instance;
+            return Instance;
+        }
+
+        public ILocalUser localUser => this;
+
+        public void Authenticate(Action<bool> callback)
+        {
+            callback(true);
+        }
+
+        public void ReportScore(long score, string board, Action<bool> callback)
+        {
+            if (!boards.ContainsKey(board))
+            {
+                boards[board] = new List<long>();
+            }
+            boards[board].Add(score);
+            Console.WriteLine("[play games] score " + score + " reported to " + board);
+            callback(true);
+        }
+
+        public void ReportProgress(string achievementID, double progress, Action<bool> callback)
+        {
+            achievements.Add(achievementID);
+            Console.WriteLine("[play games] achievement " + achievementID + " unlocked");
+            callback(true);
+        }
+
+        public void LoadScores(string leaderboardId, LeaderboardStart start, int rowCount, LeaderboardCollection collection, LeaderboardTimeSpan timeSpan, Action<LeaderboardScoreData> callback)
+        {
+            LeaderboardScoreData data = new LeaderboardScoreData();
+            if (boards.TryGetValue(leaderboardId, out List<long> scores))
+            {
+                data.PlayerScore = new Score(scores.Max());
+            }
+            callback(data);
+        }
+
+        public void ShowLeaderboardUI(string leaderboardId)
+        {
+            List<long> scores = boards.TryGetValue(leaderboardId, out List<long> kept) ? kept : new List<long>();
+            Console.WriteLine("[play games] leaderboard " + leaderboardId + ": " + (scores.Count == 0 ? "no scores" : string.Join(", ", scores.OrderByDescending(s => s))));
+        }
+
+        class Score : IScore
+        {
+            readonly long value;
+
+            public Score(long value)
+            {
+                this.value = value;
+            }
+
+            public string formattedValue => value.ToString();
+        }
+    }
+}
+
+namespace GooglePlayGames.BasicApi
+{
+    public enum LeaderboardStart
+    {
+        TopScores,
+        PlayerCentered
+    }
+
+    public enum LeaderboardCollection
+    {
+        Public,
+        Social
+    }
+
+    public enum LeaderboardTimeSpan
+    {
+        Daily,
+        Weekly,
+        AllTime
+    }
+
+    public class LeaderboardScoreData
+    {
+        public IScore PlayerScore { get; internal set; }
+    }
+}
