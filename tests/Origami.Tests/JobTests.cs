@@ -1,0 +1,499 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using GooglePlayGames;
+using UnityEngine;
+using Xunit;
+
+// One test a job (J1-J25 of GAPS.md)
+public class JobTests : Session
+{
+    // A loop from the base: up out of it, right, down and back in from the right; it closes 5 cells
+    void Loop()
+    {
+        Point start = Local.StartPosition;
+        Frames(5);
+        TurnAt(start.X, start.Y + 4, "UIMoveRight");
+        TurnAt(start.X + 3, start.Y + 4, "UIMoveDown");
+        TurnAt(start.X + 3, start.Y, "UIMoveLeft");
+        TurnAt(start.X + 1, start.Y, "UIMoveUp");
+        Frames(9);
+    }
+
+    // The player turns back into its own tail
+    void DieOnOwnTail()
+    {
+        Point start = Local.StartPosition;
+        TurnAt(start.X, start.Y + 3, "UIMoveRight");
+        TurnAt(start.X + 1, start.Y + 3, "UIMoveDown");
+        TurnAt(start.X + 1, start.Y + 2, "UIMoveLeft");
+        UntilTitle();
+    }
+
+    [Fact]
+    public void J01_StartShowsTheTitleWhileBotsPlay()
+    {
+        PlayerPrefs.SetFloat("bestscore", 7.5f);
+        Start();
+        Vector2 bot = Players[1].WorldPosition;
+        Frames(60);
+
+        Assert.True(Shown("TitleUI"));
+        Assert.False(Shown("GameUI"));
+        Assert.Equal("0%", Text("LastScoreText"));
+        Assert.Equal("7.5%", Text("BestScoreText"));
+        Assert.Equal("nickname", host.Objects["LocalNameText"].GetComponent<UnityEngine.UI.InputField>().text);
+        Assert.Equal(Settings.InitialCoins.ToString(), Text("CoinsText"));
+        Assert.NotEqual(bot, Players[1].WorldPosition);
+    }
+
+    [Fact]
+    public void J02_ARoundSpawnsTheLocalPlayerOnA3x3Base()
+    {
+        Start();
+        StartRound();
+
+        Point start = Local.StartPosition;
+        Assert.True(Shown("GameUI"));
+        Assert.Equal(9, Enumerable.Range(-1, 3).SelectMany(dx => Enumerable.Range(-1, 3).Select(dy => Map[start.X + dx, start.Y + dy])).Count(p => p.Owner == Local));
+        Assert.Equal("0.4%", Text("ScoreValueLocalText"));
+        Assert.Equal("You", Text("LocalNameObject"));
+        Assert.All(Enumerable.Range(1, Settings.ScorePanelsCount), i => Assert.Contains("% ", Text("ScoreValueText" + i)));
+
+        Frames(20);
+        Assert.Equal(start.Y + 2, Local.MapPosition.Y);
+    }
+
+    [Fact]
+    public void J03_SteeringTurnsButNeverBackOnItself()
+    {
+        Start();
+        StartRound();
+        Point start = Local.StartPosition;
+
+        Do("UIMoveDown");
+        Frames(9);
+        Assert.Equal(start.Y + 1, Local.MapPosition.Y);
+
+        Do("UIMoveRight");
+        Frames(18);
+        Assert.Equal(start.X + 1, Local.MapPosition.X);
+        Assert.Equal(start.Y + 2, Local.MapPosition.Y);
+    }
+
+    [Fact]
+    public void J04_ALoopBackIntoTheBaseCapturesTheAreaItCloses()
+    {
+        Start();
+        StartRound();
+        Loop();
+
+        Assert.Equal(25, Local.BlocksCaptured);
+        Assert.Equal("1.1%", Text("ScoreValueLocalText"));
+        Assert.Contains(Enumerable.Range(1, Settings.ScorePanelsCount), i => Text("ScoreValueText" + i) == "1.1% You");
+        Assert.Equal(Settings.StartZoom + 25 * Settings.ZoomRatio, Get<float>("nextSize"), 3);
+    }
+
+    [Fact]
+    public void J05_TouchControlsSteer()
+    {
+        Start();
+        StartRound();
+
+        Do("touch Began 540 960");
+        Frames(1);
+        Do("touch Moved 740 960");
+        Frames(1);
+        Assert.Equal(Vector2.right, Local.NextDirection);
+
+        Do("UIShowControlSelection", "UILeftJoystick2Selected", "UIHideControlSelection");
+        Do("touch Moved 250 500");
+        Frames(1);
+        Assert.Equal(Vector2.up, Local.NextDirection);
+        Assert.True(new Vector2(0, 67) == ((RectTransform)host.Objects["JoystickHandler"].transform).anchoredPosition);
+        Do("touch Ended 250 500");
+        Frames(1);
+        Assert.Equal(Vector2.zero, ((RectTransform)host.Objects["JoystickHandler"].transform).anchoredPosition);
+
+        Do("UIShowControlSelection", "UIPointSelected", "UIHideControlSelection");
+        Frames(9);
+        Do("touch Began 200 960");
+        Frames(1);
+        Assert.Equal(Vector2.left, Local.NextDirection);
+    }
+
+    [Fact]
+    public void J06_DeathShowsTheScoreAndTheCoinsEarned()
+    {
+        Start();
+        StartRound();
+        DieOnOwnTail();
+
+        Assert.True(Shown("TitleUI"));
+        Assert.Equal("New Best  0.4%", Text("GameOverMessage"));
+        Assert.Equal("Killed himself!", Text("KilledByMessage"));
+        Assert.True(Shown("CoinsEarnedPanel"));
+        Assert.Equal("0", Text("CoinsTotalText"));
+        Assert.Equal("0.4%", Text("LastScoreText"));
+    }
+
+    [Fact]
+    public void J07_CuttingABotsTailKillsItAndEarnsCoins()
+    {
+        Start();
+        StartRound();
+        Player bot = Players[1];
+        Point start = Local.StartPosition;
+
+        // the bots stand still; this one's tail lies across the player's way
+        Settings.BotSpeed = 0;
+        bot.Tail[start.X, start.Y + 3] = 1;
+        bot.TailX[bot.Steps] = start.X;
+        bot.TailY[bot.Steps] = start.Y + 3;
+        bot.Steps++;
+        bot.UpdateEdges(start.X, start.Y + 3);
+        Frames(27);
+
+        Assert.False(bot.IsAlive);
+        Assert.Equal(1, Get<int>("KilledCount"));
+
+        Frames(120);
+        Assert.True(bot.IsAlive);
+
+        DieOnOwnTail();
+        Assert.Equal("1", Text("CoinsForKillsText"));
+        Assert.Equal("3", Text("CoinsForKillsTotalText"));
+        Assert.Equal("3", Text("CoinsTotalText"));
+    }
+
+    [Fact]
+    public void J08_BotsCloseLoopsAndStayOnTheMap()
+    {
+        Start(seed: 3);
+        Frames(1800);
+
+        Player[] bots = Players.Skip(1).Take(Settings.PlayersCount - 1).ToArray();
+        Assert.Contains(bots, b => b.BlocksCaptured > 9);
+        Assert.All(bots.Where(b => b.IsAlive), b => Assert.InRange(b.MapPosition.X, 0, Settings.WorldSize - 1));
+    }
+
+    [Fact]
+    public void J09_FlyingCoinsAddTheCoinsEarnedToTheWallet()
+    {
+        Start();
+        StartRound();
+        Loop();
+        DieOnOwnTail();
+        Assert.Equal("2", Text("CoinsJustEarnedFlyingText"));
+
+        Do("show FlyingCoins", "send FlyingCoins AddCoins");
+
+        Assert.Equal("22", Text("CoinsText"));
+        Assert.Equal(22, PlayerPrefs.GetInt("coins"));
+    }
+
+    [Fact]
+    public void J10_AControlMustBePickedBeforeOkAndARoundShowsIt()
+    {
+        Start();
+        Do("UIShowControlSelection");
+        Assert.False(Shown("ControlSettingsOKBtn"));
+        Do("UIHideControlSelection");
+        Assert.True(Shown("ControlSelectionScreen"));
+
+        Do("UILeftJoystickSelected");
+        Assert.True(Shown("ControlSettingsOKBtn"));
+        Assert.True(Shown("LeftJoystickSelectedShow"));
+        Do("UIHideControlSelection");
+        Assert.False(Shown("ControlSelectionScreen"));
+        Assert.True(Shown("TitleUI"));
+        Assert.Equal(1, PlayerPrefs.GetInt("joystick"));
+
+        Do("UIStartTournament", "UICloseHelp");
+        Assert.True(Shown("JoystickArrow"));
+        Assert.False(Shown("JoystickAnalog"));
+    }
+
+    [Fact]
+    public void J11_TheFirstRoundOpensHelpThenAsksForControls()
+    {
+        Start();
+        Do("UIStartTournament");
+        Assert.True(Shown("HelpScreen"));
+        Frames(30);
+        Assert.Equal(Local.StartPosition.Y, Local.MapPosition.Y);
+
+        Do("UICloseHelp");
+        Assert.False(Shown("HelpScreen"));
+        Assert.True(Shown("ControlSelectionScreen"));
+    }
+
+    [Fact]
+    public void J12_ChosenSkinsAreSavedAndUsedByTheNextRound()
+    {
+        PlayerPrefs.SetString("avators", "0,0,0,1,1,0,0,0,0");
+        Start();
+        Do("UIOpenSkins", "UIAvatarPos 1");
+        Frames(1);
+        Do("UIAvatarColorPos 2");
+        Frames(1);
+        Do("UIAvatarTrailPos -1");
+        Frames(1);
+        Do("UISkinSelected");
+
+        Assert.False(Shown("SkinsUI"));
+        Assert.Equal(4, PlayerPrefs.GetInt("avator"));
+        Assert.Equal(8, PlayerPrefs.GetInt("avatorcolor"));
+        Assert.Equal(5, PlayerPrefs.GetInt("trailcolor"));
+
+        StartRound();
+        Assert.Equal(4, Local.FaceId);
+        Assert.Equal(8, Local.FaceColorId);
+        Assert.Equal(5, Local.TrailColorId);
+    }
+
+    [Fact]
+    public void J13_CoinsUnlockAnAvatarOnce()
+    {
+        PlayerPrefs.SetInt("coins", 1000);
+        Start();
+        Do("UIOpenSkins", "UIUnlockAvator 4");
+        Assert.True(Shown("SingleItemBuy"));
+        Assert.Equal("200", Text("SingleItemBuyCost"));
+
+        Do("UIDoUnlockAvator");
+        Assert.Equal("800", Text("CoinsText"));
+        Assert.Equal("0,0,0,1,1,0,0,0,0", PlayerPrefs.GetString("avators"));
+        Assert.False(Shown("SingleItemBuy"));
+        Assert.True(Shown("AvatarPurchasedAnim"));
+        Do("send AvatarPurchasedAnim DisableAfter");
+        Assert.False(Shown("AvatarPurchasedAnim"));
+
+        Do("UIUnlockAvator 4");
+        Assert.False(Shown("SingleItemBuy"));
+        Assert.Equal("800", Text("CoinsText"));
+    }
+
+    [Fact]
+    public void J14_TheStoreShowsFallbackPricesAndBuysThroughIap()
+    {
+        Start();
+        Do("UIOpenStore");
+        Assert.True(Shown("StoreUI"));
+        Assert.Equal("$ 0.99", Text("CostItem1"));
+        Assert.Equal("$ 9.99", Text("CostItem4"));
+        Assert.Equal("$ 2.49", Text("CostItemRemoveAds"));
+
+        Do("BuyCoins1", "BuyRemoveAds");
+        Assert.Contains("Purchase of coins_pack_1 failed", Printed);
+        Assert.Equal("20", Text("CoinsTextStore"));
+        Assert.True(Shown("RemoveAdsButton"));
+    }
+
+    [Fact]
+    public void J15_ARewardedVideoStartsARoundOnA9x9Base()
+    {
+        PlayerPrefs.SetInt("games", 1);
+        Start();
+        Assert.True(Shown("VideoAds"));
+
+        Do("UIStartBigger");
+
+        Assert.True(Shown("GameUI"));
+        Assert.Equal(81, Local.BlocksCaptured);
+        Assert.Equal("3.5%", Text("ScoreValueLocalText"));
+    }
+
+    [Fact]
+    public void J16_AnInterstitialFollowsARound()
+    {
+        Start();
+        StartRound();
+        DieOnOwnTail();
+
+        Assert.Equal(1, host.Game.CountOfInterstitialShown());
+        Assert.Contains("[ads] interstitial", Printed);
+    }
+
+    [Fact]
+    public void J17_TheRateDialogAndMenusSaveTheAnswer()
+    {
+        PlayerPrefs.SetInt("games", 5);
+        PlayerPrefs.SetFloat("sumtime", 1000);
+        Start();
+        StartRound();
+        DieOnOwnTail();
+
+        Assert.IsType<MobileNativeRateUs>(MNPopup.Showing);
+        Assert.Equal(0, host.Game.CountOfInterstitialShown());
+        Do("dialog REMIND");
+        Assert.Equal(1, PlayerPrefs.GetInt("ratehidden"));
+
+        Do("show RateMenu1", "UIEnjoyNo");
+        Assert.True(Shown("RateMenu3"));
+        Do("type FeedbackText Nice game", "UIFeedbackSend");
+        Assert.False(Shown("RateMenu3"));
+        Assert.Equal(2, PlayerPrefs.GetInt("ratehidden"));
+    }
+
+    [Fact]
+    public void J18_TheBackKeyClosesScreensThenAsksToQuit()
+    {
+        Start();
+        Do("UIOpenStore", "key Escape");
+        Frames(1);
+        Assert.False(Shown("StoreUI"));
+        Assert.Null(MNPopup.Showing);
+
+        Do("key Escape");
+        Frames(1);
+        Assert.IsType<MobileNativeDialog>(MNPopup.Showing);
+        Do("dialog NO");
+        Assert.False(host.Quit);
+
+        StartRound();
+        Frames(70);
+        Do("key Escape");
+        Frames(1);
+        Do("dialog YES");
+        Assert.False(Local.IsAlive);
+        UntilTitle();
+
+        Do("key Escape");
+        Frames(1);
+        Do("dialog YES");
+        Assert.True(host.Quit);
+    }
+
+    [Fact]
+    public void J19_PlayGamesGetsTheBestScoreAndShowsTheLeaderboard()
+    {
+        PlayerPrefs.SetInt("games", 1);
+        Start();
+        Do("UIStartBigger");
+        Do("key Escape");
+        Frames(1);
+        Do("dialog YES");
+        UntilTitle();
+        Assert.Contains("[play games] score 35 reported to YOUR_LEADERBOARD_ID", Printed);
+
+        StartRound();
+        Assert.StartsWith("Today's best: ", Text("TodaysBestText"));
+
+        Do("UIShowLeaderboard");
+        Assert.Contains("[play games] leaderboard YOUR_LEADERBOARD_ID: ", Printed);
+    }
+
+    [Fact]
+    public void J20_TheNicknameIsSavedAndShown()
+    {
+        Start();
+        Do("type LocalNameText Bob");
+        StartRound();
+
+        Assert.Equal("Bob", PlayerPrefs.GetString("playername"));
+        Assert.Equal("Bob", Text("LocalNameObject"));
+        Assert.Equal("Bob", Local.Name);
+    }
+
+    [Fact]
+    public void J21_EachGameModeKeepsItsBestScore()
+    {
+        PlayerPrefs.SetFloat("bestscore", 12.5f);
+        Start();
+        Do("UISetExtremeMode");
+        Assert.Equal("0%", Text("BestScoreText"));
+
+        StartRound();
+        DieOnOwnTail();
+        Assert.Equal("0.4%", Text("BestScoreText"));
+        Assert.Equal(0.4f, PlayerPrefs.GetFloat("bestscore1"), 3);
+        Assert.Equal(12.5f, PlayerPrefs.GetFloat("bestscore"));
+
+        Do("UISetClassicMode");
+        Assert.Equal("12.5%", Text("BestScoreText"));
+    }
+
+    [Fact]
+    public void J22_OwningTheWholeMapWins()
+    {
+        Start(bots: false);
+        StartRound();
+        int last = Settings.WorldSize - 1;
+        Point start = Local.StartPosition;
+
+        TurnAt(start.X, last, "UIMoveLeft");
+        TurnAt(0, last, "UIMoveDown");
+        TurnAt(0, 0, "UIMoveRight");
+        TurnAt(last, 0, "UIMoveUp");
+        TurnAt(last, last, "UIMoveLeft");
+        TurnAt(start.X + 1, last, "UIMoveDown");
+        TurnAt(start.X + 1, start.Y + 1, "UIMoveDown");
+        Frames(9);
+
+        Assert.Equal("100%", Text("ScoreValueLocalText"));
+        Assert.True(Shown("GameWonPanel"));
+    }
+
+    [Fact]
+    public void J23_TheFpsOverlayShowsTheFrameTime()
+    {
+        Start();
+        Frames(120);
+        Assert.Contains("GUI: 16.7 ms (60 fps)", host.ScreenText());
+    }
+
+    [Fact]
+    public void J24_Avatar8PlaysItsAnimationBeforeTheRound()
+    {
+        PlayerPrefs.SetInt("games", 1);
+        PlayerPrefs.SetInt("avator", 8);
+        PlayerPrefs.SetString("avators", "0,0,0,1,0,0,0,0,1");
+        Start();
+        Do("UIStartTournament");
+
+        Assert.True(Shown("PlayBtnAvatorAnimation"));
+        Assert.Contains("plays PlayAvatorAnimUp", Printed);
+        Assert.False(Local.IsAlive);
+
+        Do("ExtStartGame");
+        Assert.True(Local.IsAlive);
+        Assert.Equal(8, Local.FaceId);
+    }
+
+    [Fact]
+    public void J25_WhatIsSavedSurvivesARestart()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        string first = RunHost(folder, "type LocalNameText Bob", "UIShowControlSelection", "UIPointSelected", "UIHideControlSelection",
+            "UIOpenSkins", "UIAvatarColorPos 1", "frames 1", "UISkinSelected",
+            "UIStartBigger", "UICloseHelp", "frames 600", "show FlyingCoins", "send FlyingCoins AddCoins", "screen");
+        string second = RunHost(folder, "screen", "UIShowControlSelection", "screen");
+        Directory.Delete(folder, true);
+
+        string Line(string output, string name) => output.Split('\n').Last(l => l.Trim().StartsWith(name + ":")).Trim();
+        Assert.Equal("LocalNameText: Bob", Line(second, "LocalNameText"));
+        Assert.Equal(Line(first, "CoinsText"), Line(second, "CoinsText"));
+        Assert.NotEqual("CoinsText: 20", Line(second, "CoinsText"));
+        Assert.Equal(Line(first, "BestScoreText"), Line(second, "BestScoreText"));
+        Assert.Contains("PointSelectedShow", second);
+    }
+
+    // Starts the host example as a program in that folder, types the commands and returns what it printed
+    static string RunHost(string folder, params string[] commands)
+    {
+        ProcessStartInfo start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Host.dll"))
+        {
+            WorkingDirectory = folder,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        };
+        using Process process = Process.Start(start);
+        process.StandardInput.Write(string.Join("\n", commands) + "\n");
+        process.StandardInput.Close();
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
+    }
+}

@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using System.Reflection;
+using GoogleMobileAds.Api;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+// Game, Time, Input and PlayerPrefs are static: one test at a time
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// A game as examples/Host builds and joins it, driven the way the host's commands do
+public abstract class Session : IDisposable
+{
+    readonly int playersCount = Settings.PlayersCount;
+    readonly float botSpeed = Settings.BotSpeed;
+    readonly TextWriter console = Console.Out;
+    readonly StringWriter printed = new StringWriter();
+
+    protected Host host;
+
+    protected Session()
+    {
+        PlayerPrefs.DeleteAll();
+        Console.SetOut(printed);
+
+        // as at a fresh start of the app, the rewarded video has no listeners of earlier games
+        foreach (EventInfo e in typeof(RewardBasedVideoAd).GetEvents())
+        {
+            typeof(RewardBasedVideoAd).GetField(e.Name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(RewardBasedVideoAd.Instance, null);
+        }
+    }
+
+    public void Dispose()
+    {
+        Settings.PlayersCount = playersCount;
+        Settings.BotSpeed = botSpeed;
+        Console.SetOut(console);
+    }
+
+    // Builds the scene and starts it; bots = false leaves the map to the local player
+    protected void Start(int seed = 1, bool bots = true)
+    {
+        if (!bots)
+        {
+            Settings.PlayersCount = 1;
+        }
+        UnityEngine.Random.InitState(seed);
+        host = new Host();
+    }
+
+    protected void Do(params string[] lines)
+    {
+        foreach (string line in lines)
+        {
+            host.Do(line);
+        }
+    }
+
+    protected void Frames(int count) => host.Frames(count);
+
+    // What the game and the stand-ins printed so far
+    protected string Printed => printed.ToString();
+
+    protected string Text(string name) => host.Objects[name].GetComponent<Text>().text;
+
+    protected bool Shown(string name) => host.Objects[name].activeInHierarchy;
+
+    protected T Get<T>(string field) => (T)typeof(Game).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(host.Game);
+
+    protected void Set(string field, object value) => typeof(Game).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(host.Game, value);
+
+    protected Player Local => Get<Player>("LocalPlayer");
+
+    protected Player[] Players => Get<Player[]>("Players");
+
+    protected Place[,] Map => Get<Place[,]>("Map");
+
+    // Starts a round; the first one's help is closed and the swipe control picked
+    protected void StartRound()
+    {
+        Do("UIStartTournament");
+        if (Shown("HelpScreen"))
+        {
+            Do("UICloseHelp", "UISwipeSelected", "UIHideControlSelection");
+        }
+    }
+
+    // Runs frames until the local player is one tile before (x, y), then turns: the turn happens on (x, y)
+    protected void TurnAt(int x, int y, string move)
+    {
+        for (int i = 0; i < 20000 && Local.IsAlive; i++)
+        {
+            if (Local.MapPosition.X + (int)Local.Direction.x == x && Local.MapPosition.Y + (int)Local.Direction.y == y)
+            {
+                break;
+            }
+            Frames(1);
+        }
+        Do(move);
+    }
+
+    // Runs frames until the round is over and the title shows again
+    protected void UntilTitle()
+    {
+        for (int i = 0; i < 20000 && !Shown("TitleUI"); i++)
+        {
+            Frames(1);
+        }
+    }
+}
