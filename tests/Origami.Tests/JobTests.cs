@@ -9,28 +9,6 @@ using Xunit;
 // One test a job (J1-J25 of GAPS.md)
 public class JobTests : Session
 {
-    // A loop from the base: up out of it, right, down and back in from the right; it closes 5 cells
-    void Loop()
-    {
-        Point start = Local.StartPosition;
-        Frames(5);
-        TurnAt(start.X, start.Y + 4, "UIMoveRight");
-        TurnAt(start.X + 3, start.Y + 4, "UIMoveDown");
-        TurnAt(start.X + 3, start.Y, "UIMoveLeft");
-        TurnAt(start.X + 1, start.Y, "UIMoveUp");
-        Frames(9);
-    }
-
-    // The player turns back into its own tail
-    void DieOnOwnTail()
-    {
-        Point start = Local.StartPosition;
-        TurnAt(start.X, start.Y + 3, "UIMoveRight");
-        TurnAt(start.X + 1, start.Y + 3, "UIMoveDown");
-        TurnAt(start.X + 1, start.Y + 2, "UIMoveLeft");
-        UntilTitle();
-    }
-
     [Fact]
     public void J01_StartShowsTheTitleWhileBotsPlay()
     {
