@@ -146,14 +146,34 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J08_BotsCloseLoopsAndStayOnTheMap()
+    public void J08_BotsLoopAttackStealAndRunHome()
     {
-        Start(seed: 3);
-        Frames(1800);
+        PlayerPrefs.SetInt("games", 6);
+        PlayerPrefs.SetInt("joystick", 0);
+        Start();
+        bool attacked = false, stole = false, ranHome = false;
+        for (int frame = 0; frame < 3000; frame++)
+        {
+            if (Shown("TitleUI"))
+            {
+                StartRound();
+            }
+            if (frame % 40 == 20)
+            {
+                Do(new[] { "UIMoveLeft", "UIMoveUp", "UIMoveRight", "UIMoveDown" }[frame / 40 % 4]);
+            }
+            Frames(1);
+            Player[] bots = Players.Skip(1).Take(Settings.PlayersCount - 1).Where(p => p.IsAlive).ToArray();
+            attacked |= bots.Any(b => b.Bot.IsAttacking);
+            stole |= bots.Any(b => b.Bot.IsStealing);
+            ranHome |= bots.Any(b => b.Bot.IsRunningAway);
+            Assert.All(bots, b => Assert.InRange(b.MapPosition.X, 0, Settings.WorldSize - 1));
+        }
 
-        Player[] bots = Players.Skip(1).Take(Settings.PlayersCount - 1).ToArray();
-        Assert.Contains(bots, b => b.BlocksCaptured > 9);
-        Assert.All(bots.Where(b => b.IsAlive), b => Assert.InRange(b.MapPosition.X, 0, Settings.WorldSize - 1));
+        Assert.Contains(Players.Skip(1), b => b.BlocksCaptured > 9);
+        Assert.True(attacked);
+        Assert.True(stole);
+        Assert.True(ranHome);
     }
 
     [Fact]

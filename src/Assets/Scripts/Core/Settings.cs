@@ -20,6 +20,10 @@ public static class Settings
     public static float LocalPlayerSpeed = 7f;
     public static float BotSpeed = 6f;
 
+    // how near a bot must be to go for the local player's base or tail
+    public static int BotStealRange = 6;
+    public static int BotAttackRange = 8;
+
     // camera
     public static float StartZoom = 8f;
     public static float IdleZoom = 12f;

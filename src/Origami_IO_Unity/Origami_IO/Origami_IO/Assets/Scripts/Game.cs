@@ -1894,7 +1894,7 @@ public class Game : MonoBehaviour
                     float diffX = Math.Abs(player.MapPosition.X - i);
                     float diffY = Math.Abs(player.MapPosition.Y - j);
 
-                    if (diffX <= player.Bot.StealRange && diffY <= player.Bot.StealRange)
+                    if (diffX <= player.Bot.AttackRange && diffY <= player.Bot.AttackRange)
                     {
                         float d = diffX + diffY;
                         if (d < dMin)
@@ -3900,6 +3900,9 @@ public class Game : MonoBehaviour
             {
                 player.Bot.IsThief = true;
             }
+
+            player.Bot.StealRange = Settings.BotStealRange;
+            player.Bot.AttackRange = Settings.BotAttackRange;
         }
 
         player.NameText.SetActive(false);
