@@ -131,7 +131,9 @@ public class Host
         Label("LocalNameObject", game);
         Label("TodaysBestText", game);
         Make("GameWonPanel", game, false);
-        Make("PlayBtnAvatorAnimation", game, false).AddComponent<Animator>();
+        GameObject playAnimation = Make("PlayBtnAvatorAnimation", game, false);
+        playAnimation.AddComponent<Animator>();
+        playAnimation.AddComponent<AnimDisableAfter>();
 
         Make("HelpScreen", canvas, false);
 

@@ -365,16 +365,25 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J19_PlayGamesGetsTheBestScoreAndShowsTheLeaderboard()
+    public void J19_PlayGamesGetsScoresAndAchievementsAndShowsTheLeaderboard()
     {
         PlayerPrefs.SetInt("games", 1);
-        Start();
+        Start(bots: false);
         Do("UIStartBigger");
+        Point start = Local.StartPosition;
+        TurnAt(start.X, start.Y + 11, "UIMoveRight");
+        TurnAt(start.X + 4, start.Y + 11, "UIMoveDown");
+        TurnAt(start.X + 4, start.Y + 4, "UIMoveDown");
+        Frames(9);
+        Assert.Equal("5%", Text("ScoreValueLocalText"));
+
         Do("key Escape");
         Frames(1);
         Do("dialog YES");
         UntilTitle();
-        Assert.Contains("[play games] score 35 reported to YOUR_LEADERBOARD_ID", Printed);
+        Assert.Contains("[play games] score 50 reported to YOUR_LEADERBOARD_ID", Printed);
+        Assert.Contains("[play games] achievement YOUR_ACHIEVEMENT_ID_1 unlocked", Printed);
+        Assert.Equal("5%", Text("AchievedText"));
 
         StartRound();
         Assert.StartsWith("Today's best: ", Text("TodaysBestText"));
@@ -455,8 +464,9 @@ public class JobTests : Session
         Assert.Contains("plays PlayAvatorAnimUp", Printed);
         Assert.False(Local.IsAlive);
 
-        Do("ExtStartGame");
+        Do("ExtStartGame", "send PlayBtnAvatorAnimation DisableAfter");
         Assert.True(Local.IsAlive);
+        Assert.False(Shown("PlayBtnAvatorAnimation"));
         Assert.Equal(8, Local.FaceId);
     }
 
