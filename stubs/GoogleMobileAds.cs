@@ -1,5 +1,5 @@
 // Stand-in for Google Mobile Ads (GoogleMobileAds.Api), an ad service that is not rebuilt: LoadAd marks the ad
-// loaded and raises OnAdLoaded; a loaded ad shows at once: an interstitial raises OnAdOpening then OnAdClosed,
+// loaded (the rewarded video raises OnAdLoaded); a loaded ad shows at once: an interstitial raises OnAdOpening then OnAdClosed,
 // a rewarded video OnAdOpening, OnAdRewarded and OnAdClosed.
 using System;
 
@@ -24,7 +24,6 @@ namespace GoogleMobileAds.Api
         readonly string adUnitId;
         bool loaded;
 
-        public event EventHandler<EventArgs> OnAdLoaded;
         public event EventHandler<EventArgs> OnAdOpening;
         public event EventHandler<EventArgs> OnAdClosed;
 
@@ -36,7 +35,6 @@ namespace GoogleMobileAds.Api
         public void LoadAd(AdRequest request)
         {
             loaded = true;
-            OnAdLoaded?.Invoke(this, EventArgs.Empty);
         }
 
         public bool IsLoaded() => loaded;

@@ -84,21 +84,17 @@ namespace GooglePlayGames.BasicApi
 {
     public enum LeaderboardStart
     {
-        TopScores,
-        PlayerCentered
+        TopScores
     }
 
     public enum LeaderboardCollection
     {
-        Public,
-        Social
+        Public
     }
 
     public enum LeaderboardTimeSpan
     {
-        Daily,
-        Weekly,
-        AllTime
+        Daily
     }
 
     public class LeaderboardScoreData
