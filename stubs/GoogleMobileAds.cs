@@ -1,6 +1,7 @@
 // Stand-in for Google Mobile Ads (GoogleMobileAds.Api), an ad service that is not rebuilt: LoadAd marks the ad
-// loaded (the rewarded video raises OnAdLoaded); a loaded ad shows at once: an interstitial raises OnAdOpening then OnAdClosed,
-// a rewarded video OnAdOpening, OnAdRewarded and OnAdClosed.
+// loaded (the rewarded video raises OnAdLoaded; one asked for while a video shows loads at the next frame); a loaded
+// ad shows at once: an interstitial raises OnAdOpening then OnAdClosed, a rewarded video OnAdOpening, OnAdRewarded
+// and OnAdClosed.
 using System;
 
 namespace GoogleMobileAds.Api
@@ -58,6 +59,8 @@ namespace GoogleMobileAds.Api
 
         string adUnitId;
         bool loaded;
+        bool showing;
+        bool loadPending;
 
         public event EventHandler<EventArgs> OnAdLoaded;
         public event EventHandler<EventArgs> OnAdOpening;
@@ -67,8 +70,23 @@ namespace GoogleMobileAds.Api
         public void LoadAd(AdRequest request, string adUnitId)
         {
             this.adUnitId = adUnitId;
+            if (showing)
+            {
+                loadPending = true;
+                return;
+            }
             loaded = true;
             OnAdLoaded?.Invoke(this, EventArgs.Empty);
+        }
+
+        // Called by the host at the start of each frame: a video asked for while one was showing loads now
+        public void LoadPending()
+        {
+            if (loadPending)
+            {
+                loadPending = false;
+                LoadAd(null, adUnitId);
+            }
         }
 
         public bool IsLoaded() => loaded;
@@ -81,9 +99,11 @@ namespace GoogleMobileAds.Api
             }
             loaded = false;
             Console.WriteLine("[ads] rewarded video " + adUnitId + " shown");
+            showing = true;
             OnAdOpening?.Invoke(this, EventArgs.Empty);
             OnAdRewarded?.Invoke(this, new Reward { Type = "reward", Amount = 1 });
             OnAdClosed?.Invoke(this, EventArgs.Empty);
+            showing = false;
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Google Play Games (GooglePlayGames, GooglePlayGames.BasicApi), a sign-in and leaderboard service that
-// is not rebuilt: sign-in succeeds; reported scores and achievements are kept in memory; LoadScores answers with
+// is not rebuilt: sign-in succeeds and is printed; reported scores and achievements are kept in memory; LoadScores answers with
 // the best kept score of that board, or none; ShowLeaderboardUI prints the board.
 using System;
 using System.Collections.Generic;
@@ -29,6 +29,7 @@ namespace GooglePlayGames
 
         public void Authenticate(Action<bool> callback)
         {
+            Console.WriteLine("[play games] signed in");
             callback(true);
         }
 

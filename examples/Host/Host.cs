@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using GoogleMobileAds.Api;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -284,11 +285,13 @@ public class Host
         return Objects.TryGetValue(name, out GameObject o) ? o : throw new ArgumentException("no object " + name);
     }
 
-    // Frames of 1/60 s: Update of every active behaviour, then OnGUI, then the scroll views' events
+    // Frames of 1/60 s: the ads asked for in the last frame load, Update of every active behaviour, then OnGUI,
+    // then the scroll views' events
     public void Frames(int count)
     {
         for (int i = 0; i < count && !Quit; i++)
         {
+            RewardBasedVideoAd.Instance.LoadPending();
             Time.deltaTime = 1f / 60f;
             Time.time += Time.deltaTime;
             Input.touches = nextTouches;

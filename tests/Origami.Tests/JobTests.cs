@@ -301,6 +301,13 @@ public class JobTests : Session
         Assert.True(Shown("GameUI"));
         Assert.Equal(81, Local.BlocksCaptured);
         Assert.Equal("3.5%", Text("ScoreValueLocalText"));
+
+        // the next video has loaded by the end of the round
+        UntilTitle();
+        Assert.True(Shown("VideoAds"));
+        Do("UIStartBigger");
+        Assert.True(Shown("GameUI"));
+        Assert.Equal(2, Printed.Split("[ads] rewarded video").Length - 1);
     }
 
     [Fact]
@@ -458,16 +465,20 @@ public class JobTests : Session
         PlayerPrefs.SetInt("avator", 8);
         PlayerPrefs.SetString("avators", "0,0,0,1,0,0,0,0,1");
         Start();
-        Do("UIStartTournament");
+        Do("UIMoveRight", "UIStartTournament");
 
         Assert.True(Shown("PlayBtnAvatorAnimation"));
-        Assert.Contains("plays PlayAvatorAnimUp", Printed);
+        Assert.Contains("plays PlayAvatorAnimRight", Printed);
         Assert.False(Local.IsAlive);
 
-        Do("ExtStartGame", "send PlayBtnAvatorAnimation DisableAfter");
+        // the round starts the way the animation flew
+        Do("send PlayBtnAvatorAnimation DisableAfter", "ExtStartGame");
+        Frames(10);
         Assert.True(Local.IsAlive);
         Assert.False(Shown("PlayBtnAvatorAnimation"));
         Assert.Equal(8, Local.FaceId);
+        Assert.Equal(Vector2.right, Local.Direction);
+        Assert.Equal(Local.StartPosition.X + 1, Local.MapPosition.X);
     }
 
     [Fact]

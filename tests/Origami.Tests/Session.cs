@@ -112,15 +112,22 @@ public abstract class Session : IDisposable
         Frames(9);
     }
 
-    // The player turns back into its own tail
+    // The player turns back into its own tail, whichever way it heads, once it has left two tail cells
     protected void DieOnOwnTail()
     {
-        Point start = Local.StartPosition;
-        TurnAt(start.X, start.Y + 3, "UIMoveRight");
-        TurnAt(start.X + 1, start.Y + 3, "UIMoveDown");
-        TurnAt(start.X + 1, start.Y + 2, "UIMoveLeft");
+        for (int i = 0; i < 20000 && Local.IsAlive && Local.Steps < 2; i++)
+        {
+            Frames(1);
+        }
+        Point p = Local.MapPosition;
+        Vector2 ahead = Local.Direction, side = new Vector2(ahead.y, -ahead.x);
+        TurnAt(p.X + (int)ahead.x, p.Y + (int)ahead.y, MoveCommand(side));
+        TurnAt(p.X + (int)(ahead.x + side.x), p.Y + (int)(ahead.y + side.y), MoveCommand(ahead * -1));
+        TurnAt(p.X + (int)side.x, p.Y + (int)side.y, MoveCommand(side * -1));
         UntilTitle();
     }
+
+    static string MoveCommand(Vector2 to) => to == Vector2.up ? "UIMoveUp" : to == Vector2.down ? "UIMoveDown" : to == Vector2.left ? "UIMoveLeft" : "UIMoveRight";
 
     // Runs frames until the round is over and the title shows again
     protected void UntilTitle()

@@ -88,8 +88,7 @@ public class Player
         Score = 0;
         LoseBounds();
 
-        Direction = Vector2.up;
-        NextDirection = Vector2.up;
+        Direction = NextDirection;  // the way the player was last steered, or the way avatar 8's animation flew
 
         if (Bot != null)
         {
