@@ -295,7 +295,7 @@ public class Host
             Time.deltaTime = 1f / 60f;
             Time.time += Time.deltaTime;
             Input.touches = nextTouches;
-            Input.keyDown = nextKey;
+            Input.keyDown = MNPopup.Showing == null ? nextKey : KeyCode.None;  // a native dialog takes the back key
             nextTouches = new Touch[0];
             nextKey = KeyCode.None;
 
@@ -362,7 +362,7 @@ public class Host
     }
 
     // What a person would see: the active screens and panels with their texts, the item in the middle of each
-    // scroll view, and the GUI labels
+    // scroll view, the GUI labels, then the map: the camera's zoom and a line for each live player
     public string ScreenText()
     {
         StringBuilder text = new StringBuilder();
@@ -371,7 +371,34 @@ public class Host
         {
             text.AppendLine("GUI: " + label);
         }
+        DescribeMap(text);
         return text.ToString();
+    }
+
+    void DescribeMap(StringBuilder text)
+    {
+        Camera camera = Camera.main;
+        Vector3 center = camera.transform.position;
+        text.AppendLine("Map: zoom " + camera.orthographicSize.ToString("0.0", CultureInfo.InvariantCulture));
+        foreach (Player player in ((Player[])typeof(Game).GetField("Players", AnyInstance).GetValue(Game)).Where(p => p != null && p.IsAlive))
+        {
+            Vector2 d = player.Direction;
+            text.Append("  ").Append(player.IsLocal ? Game.LocalNameObject.text : player.Name)
+                .Append(" at ").Append(player.MapPosition.X).Append(',').Append(player.MapPosition.Y)
+                .Append(" heading ").Append(d == Vector2.up ? "up" : d == Vector2.down ? "down" : d == Vector2.left ? "left" : "right")
+                .Append(", tail ").Append(player.Steps).Append(", owns ").Append(player.BlocksCaptured)
+                .Append(", avatar ").Append(player.FaceId).Append(", colours ").Append(player.FaceColorId).Append('/').Append(player.TrailColorId);
+            if (player.Bot != null)
+            {
+                text.Append(player.Bot.IsAttacking ? ", attacking" : "").Append(player.Bot.IsStealing ? ", stealing" : "").Append(player.Bot.IsRunningAway ? ", running home" : "");
+            }
+            // the camera shows orthographicSize world units each way up and down, times the aspect left and right
+            if (Math.Abs(player.WorldPosition.x - center.x) > camera.orthographicSize * camera.aspect || Math.Abs(player.WorldPosition.y - center.y) > camera.orthographicSize)
+            {
+                text.Append(", off screen");
+            }
+            text.AppendLine();
+        }
     }
 
     void Describe(Transform parent, int depth, StringBuilder text)
