@@ -1,6 +1,6 @@
 // Stand-in for Google Play Games (GooglePlayGames, GooglePlayGames.BasicApi), a sign-in and leaderboard service that
 // is not rebuilt: sign-in succeeds and is printed; reported scores and achievements are kept in memory; LoadScores answers with
-// the best kept score of that board, or none; ShowLeaderboardUI prints the board.
+// the top rowCount kept scores of that board, best first; ShowLeaderboardUI prints the board.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -53,12 +53,8 @@ namespace GooglePlayGames
 
         public void LoadScores(string leaderboardId, LeaderboardStart start, int rowCount, LeaderboardCollection collection, LeaderboardTimeSpan timeSpan, Action<LeaderboardScoreData> callback)
         {
-            LeaderboardScoreData data = new LeaderboardScoreData();
-            if (boards.TryGetValue(leaderboardId, out List<long> scores))
-            {
-                data.PlayerScore = new Score(scores.Max());
-            }
-            callback(data);
+            List<long> scores = boards.TryGetValue(leaderboardId, out List<long> kept) ? kept : new List<long>();
+            callback(new LeaderboardScoreData { Scores = scores.OrderByDescending(s => s).Take(rowCount).Select(s => (IScore)new Score(s)).ToArray() });
         }
 
         public void ShowLeaderboardUI(string leaderboardId)
@@ -69,14 +65,12 @@ namespace GooglePlayGames
 
         class Score : IScore
         {
-            readonly long value;
-
             public Score(long value)
             {
                 this.value = value;
             }
 
-            public string formattedValue => value.ToString();
+            public long value { get; }
         }
     }
 }
@@ -100,6 +94,6 @@ namespace GooglePlayGames.BasicApi
 
     public class LeaderboardScoreData
     {
-        public IScore PlayerScore { get; internal set; }
+        public IScore[] Scores { get; internal set; }
     }
 }

@@ -719,7 +719,7 @@ namespace UnityEngine.SocialPlatforms
 
     public interface IScore
     {
-        string formattedValue { get; }
+        long value { get; }
     }
 }
 

@@ -376,24 +376,32 @@ public class JobTests : Session
     {
         PlayerPrefs.SetInt("games", 1);
         Start(bots: false);
-        Do("UIStartBigger");
-        Point start = Local.StartPosition;
-        TurnAt(start.X, start.Y + 11, "UIMoveRight");
-        TurnAt(start.X + 4, start.Y + 11, "UIMoveDown");
-        TurnAt(start.X + 4, start.Y + 4, "UIMoveDown");
-        Frames(9);
-        Assert.Equal("5%", Text("ScoreValueLocalText"));
+        // out of the bigger base, length cells ahead, 4 to the side and back in; a round starts heading the way the last one ended
+        void LoopRound(int length, string score)
+        {
+            Do("UIStartBigger");
+            Point start = Local.StartPosition;
+            Vector2 ahead = Local.Direction, side = new Vector2(ahead.y, -ahead.x);
+            TurnAt(start.X + length * (int)ahead.x, start.Y + length * (int)ahead.y, MoveCommand(side));
+            TurnAt(start.X + (int)(length * ahead.x + 4 * side.x), start.Y + (int)(length * ahead.y + 4 * side.y), MoveCommand(ahead * -1));
+            Frames(9 * (length - 4) + 9);
+            Assert.Equal(score, Text("ScoreValueLocalText"));
 
-        Do("key Escape");
-        Frames(1);
-        Do("dialog YES");
-        UntilTitle();
+            Do("key Escape");
+            Frames(1);
+            Do("dialog YES");
+            UntilTitle();
+        }
+        LoopRound(11, "5%");
         Assert.Contains("[play games] score 50 reported to YOUR_LEADERBOARD_ID", Printed);
         Assert.Contains("[play games] achievement YOUR_ACHIEVEMENT_ID_1 unlocked", Printed);
         Assert.Equal("5%", Text("AchievedText"));
+        Assert.Equal("6", Text("CoinsJustEarnedFlyingText"));
 
-        StartRound();
-        Assert.StartsWith("Today's best: ", Text("TodaysBestText"));
+        // today's best is the day's top score (50 = 5.0 %); a round above it earns 50 coins more
+        LoopRound(12, "5.3%");
+        Assert.Equal("Today's best: 5 Beat this score and get 50 coins!", Text("TodaysBestText"));
+        Assert.Equal("56", Text("CoinsJustEarnedFlyingText"));
 
         Do("UIShowLeaderboard");
         Assert.Contains("[play games] leaderboard YOUR_LEADERBOARD_ID: ", Printed);

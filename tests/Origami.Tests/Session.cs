@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using GoogleMobileAds.Api;
+using GooglePlayGames;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -29,6 +30,8 @@ public abstract class Session : IDisposable
         {
             typeof(RewardBasedVideoAd).GetField(e.Name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(RewardBasedVideoAd.Instance, null);
         }
+        // and the day's leaderboard holds no scores of earlier tests
+        ((System.Collections.IDictionary)typeof(PlayGamesPlatform).GetField("boards", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(PlayGamesPlatform.Instance)).Clear();
     }
 
     public void Dispose()
@@ -127,7 +130,7 @@ public abstract class Session : IDisposable
         UntilTitle();
     }
 
-    static string MoveCommand(Vector2 to) => to == Vector2.up ? "UIMoveUp" : to == Vector2.down ? "UIMoveDown" : to == Vector2.left ? "UIMoveLeft" : "UIMoveRight";
+    protected static string MoveCommand(Vector2 to) => to == Vector2.up ? "UIMoveUp" : to == Vector2.down ? "UIMoveDown" : to == Vector2.left ? "UIMoveLeft" : "UIMoveRight";
 
     // Runs frames until the round is over and the title shows again
     protected void UntilTitle()

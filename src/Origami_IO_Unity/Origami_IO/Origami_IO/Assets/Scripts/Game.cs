@@ -4898,7 +4898,7 @@ public class Game : MonoBehaviour
         int coinsForBeat = 0;
         if (BeatScoreForCoins > 0 && MaxLevelScore > BeatScoreForCoins)
         {
-            coinsForBeat = 0;
+            coinsForBeat = 50;
         }
 
         int earnedCoinsPerPercent = rewardedPercents * coinsPerPercent;
@@ -5164,9 +5164,9 @@ public class Game : MonoBehaviour
             LeaderboardTimeSpan.Daily,
             (data) => {
 
-                if (data != null && data.PlayerScore != null)
+                if (data != null && data.Scores.Length > 0)
                 {
-                    float best = float.Parse(data.PlayerScore.formattedValue);
+                    float best = data.Scores[0].value;
 
                     if (best >= 5)
                     {
