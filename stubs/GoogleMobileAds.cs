@@ -1,7 +1,7 @@
 // Stand-in for Google Mobile Ads (GoogleMobileAds.Api), an ad service that is not rebuilt: LoadAd marks the ad
 // loaded (the rewarded video raises OnAdLoaded; one asked for while a video shows loads at the next frame); a loaded
 // ad shows at once: an interstitial raises OnAdOpening then OnAdClosed, a rewarded video OnAdOpening, OnAdRewarded
-// and OnAdClosed.
+// and OnAdClosed. Destroy drops an interstitial's listeners and its load.
 using System;
 
 namespace GoogleMobileAds.Api
@@ -50,6 +50,13 @@ namespace GoogleMobileAds.Api
             Console.WriteLine("[ads] interstitial " + adUnitId + " shown");
             OnAdOpening?.Invoke(this, EventArgs.Empty);
             OnAdClosed?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void Destroy()
+        {
+            loaded = false;
+            OnAdOpening = null;
+            OnAdClosed = null;
         }
     }
 

@@ -660,6 +660,10 @@ public class Game : MonoBehaviour
             interstitial.Show();
             LastTimeShown = Time.time;
         }
+        else
+        {
+            interstitial.Destroy();
+        }
 
         LoadInterstitial();
     }
@@ -742,6 +746,7 @@ public class Game : MonoBehaviour
     {
         float duration = Mathf.Round(Time.time - adStartTime);
         PostIndicator(Events.InterstitialClosed, duration.ToString());
+        ((InterstitialAd)sender).Destroy();
     }
 
 
@@ -1164,7 +1169,7 @@ public class Game : MonoBehaviour
         AvatorScrollImagePrefab.SetActive(false);
 
 
-        _AvatarScrollContent.GetComponent<RectTransform>().anchoredPosition = new Vector2(avatarColorStart - CurrentAvatorColorId * avatorColorItemWidth, 0);
+        _AvatarScrollContent.GetComponent<RectTransform>().anchoredPosition = new Vector2(avatarStart - PointedAvatorId * avatorItemWidth, 0);
 
         avatorCanvas[PointedAvatorId].GetComponent<RectTransform>().sizeDelta = new Vector2(avatorItemWidth, avatorItemWidth);
         avatorCanvas[PointedAvatorId].GetComponent<RectTransform>().localScale = Vector2.one;
@@ -1428,7 +1433,7 @@ public class Game : MonoBehaviour
         TrailColorScrollParent.GetComponent<RectTransform>().sizeDelta = new Vector2(contentWidth, top);
         TrailColorScrollImagePrefab.SetActive(false);
 
-        _AvatarColorScrollContent.GetComponent<RectTransform>().anchoredPosition = new Vector2(avatarColorStart - CurrentTrailColorId * trailColorItemWidth, 0);
+        _TrailColorScrollContent.GetComponent<RectTransform>().anchoredPosition = new Vector2(trailColorStart - CurrentTrailColorId * trailColorItemWidth, 0);
 
         trailColorImages[CurrentTrailColorId].GetComponent<RectTransform>().localScale = Vector2.one;
     }
@@ -3896,7 +3901,7 @@ public class Game : MonoBehaviour
                 player.Bot.IsAttacker = true;
             }
 
-            if ((player.PlayerId % 2) == 0)
+            if ((player.PlayerId % 2) == 1)
             {
                 player.Bot.IsThief = true;
             }
@@ -5031,7 +5036,7 @@ public class Game : MonoBehaviour
     {
         if (String.IsNullOrEmpty(LocalNameText.text))
         {
-            LocalNameText.text = string.Empty;
+            LocalNameText.text = "nickname";
         }
 
         if (!LocalName.Equals(LocalNameText.text))
