@@ -786,10 +786,10 @@ public class Game : MonoBehaviour
             {
                 KeepMap[x, y] = 2;
 
-                points.Push(new Point(x + 1, y)); // Add up node into to stack
-                points.Push(new Point(x - 1, y)); // Down
-                points.Push(new Point(x, y + 1)); // Right
-                points.Push(new Point(x, y - 1)); // Left
+                points.Push(new Point(x + 1, y)); // Right
+                points.Push(new Point(x - 1, y)); // Left
+                points.Push(new Point(x, y + 1)); // Up
+                points.Push(new Point(x, y - 1)); // Down
             }
 
         }
@@ -980,8 +980,8 @@ public class Game : MonoBehaviour
             int k2 = player.BottomLeftEdge.Y;
             while (k2 <= player.TopRightEdge.Y)
             {
-                Place Map_k1_k2 = Map[k1, k2];
-                if (Map_k1_k2.Owner != player)
+                Place place = Map[k1, k2];
+                if (place.Owner != player)
                 {
                     k2++;
                     continue;
@@ -991,11 +991,11 @@ public class Game : MonoBehaviour
                 {
                     if (Map[k1, k2 - 1].Owner != player)
                     {
-                        Map_k1_k2.IsBottom = true;
+                        place.IsBottom = true;
                     }
                     else
                     {
-                        Map_k1_k2.IsBottom = false;
+                        place.IsBottom = false;
                     }
                 }
 
@@ -1003,11 +1003,11 @@ public class Game : MonoBehaviour
                 {
                     if (Map[k1, k2 + 1].Owner != player)
                     {
-                        Map_k1_k2.IsTop = true;
+                        place.IsTop = true;
                     }
                     else
                     {
-                        Map_k1_k2.IsTop = false;
+                        place.IsTop = false;
                     }
                 }
 
@@ -1015,11 +1015,11 @@ public class Game : MonoBehaviour
                 {
                     if (Map[k1 - 1, k2].Owner != player)
                     {
-                        Map_k1_k2.IsLeft = true;
+                        place.IsLeft = true;
                     }
                     else
                     {
-                        Map_k1_k2.IsLeft = false;
+                        place.IsLeft = false;
                     }
                 }
 
@@ -1027,11 +1027,11 @@ public class Game : MonoBehaviour
                 {
                     if (Map[k1 + 1, k2].Owner != player)
                     {
-                        Map_k1_k2.IsRight = true;
+                        place.IsRight = true;
                     }
                     else
                     {
-                        Map_k1_k2.IsRight = false;
+                        place.IsRight = false;
                     }
                 }
 
@@ -1784,8 +1784,8 @@ public class Game : MonoBehaviour
             return;
         }
 
-        Point rect = RandomPointInBase(player);
-        FindPath(player, player.MapPosition, rect);
+        Point home = RandomPointInBase(player);
+        FindPath(player, player.MapPosition, home);
     }
 
     private void CheckStealFromLocal(Player player)
@@ -1795,38 +1795,38 @@ public class Game : MonoBehaviour
             return;
         }
 
-        Point mapPosition = RandomPointInBase(LocalPlayer);
+        Point target = RandomPointInBase(LocalPlayer);
 
-        float diffX = Math.Abs(player.MapPosition.X - mapPosition.X);
-        float diffY = Math.Abs(player.MapPosition.Y - mapPosition.Y);
+        float diffX = Math.Abs(player.MapPosition.X - target.X);
+        float diffY = Math.Abs(player.MapPosition.Y - target.Y);
 
         if (diffX <= player.Bot.StealRange && diffY <= player.Bot.StealRange)
         {
             player.Bot.StepsBuilt = 0;
             player.Bot.StepsUsed = 0;
 
-            Point mapPosition1 = player.MapPosition;
-            if (player.Direction == Vector2.right && mapPosition1.Y == mapPosition.Y && mapPosition.X < mapPosition1.X && mapPosition1.Y > 0)
+            Point mapPosition = player.MapPosition;
+            if (player.Direction == Vector2.right && mapPosition.Y == target.Y && target.X < mapPosition.X && mapPosition.Y > 0)
             {
-                mapPosition.Y--;
+                target.Y--;
             }
 
-            if (player.Direction == Vector2.left && mapPosition1.Y == mapPosition.Y && mapPosition.X > mapPosition1.X && mapPosition1.Y > 0)
+            if (player.Direction == Vector2.left && mapPosition.Y == target.Y && target.X > mapPosition.X && mapPosition.Y > 0)
             {
-                mapPosition.Y--;
+                target.Y--;
             }
 
-            if (player.Direction == Vector2.up && mapPosition1.X == mapPosition.X && mapPosition.Y < mapPosition1.Y && mapPosition1.X > 0)
+            if (player.Direction == Vector2.up && mapPosition.X == target.X && target.Y < mapPosition.Y && mapPosition.X > 0)
             {
-                mapPosition.X--;
+                target.X--;
             }
 
-            if (player.Direction == Vector2.down && mapPosition1.X == mapPosition.X && mapPosition.Y > mapPosition1.Y && mapPosition1.X > 0)
+            if (player.Direction == Vector2.down && mapPosition.X == target.X && target.Y > mapPosition.Y && mapPosition.X > 0)
             {
-                mapPosition.X--;
+                target.X--;
             }
 
-            AddWaypointsFromPointToPoint(player, mapPosition1, mapPosition);
+            AddWaypointsFromPointToPoint(player, mapPosition, target);
             player.Bot.IsStealing = true;
         }
     }
@@ -1955,8 +1955,8 @@ public class Game : MonoBehaviour
             return;
         }
 
-        Point rect = RandomPointInBase(player);
-        FindPath(player, player.MapPosition, rect);
+        Point home = RandomPointInBase(player);
+        FindPath(player, player.MapPosition, home);
     }
 
     public void UIMoveUp()
@@ -2311,28 +2311,28 @@ public class Game : MonoBehaviour
 
     public void UIUnlockAvator(Text avatorIdText)
     {
-        int avatorIsNum = int.Parse(avatorIdText.text);
+        int avatorId = int.Parse(avatorIdText.text);
 
-        if (UnlockedAvators[avatorIsNum] == 1)
+        if (UnlockedAvators[avatorId] == 1)
         {
             Debug.Log("Oops. Already unlocked");
             return;
         }
 
-        int avatorCost = Settings.AvatorCost[avatorIsNum];
+        int avatorCost = Settings.AvatorCost[avatorId];
 
         SingleItemBuy.SetActive(true);
 
-        SingleItemBuyOrigami.GetComponent<Image>().sprite = avatorCanvas[avatorIsNum].transform.GetChild(1).gameObject.GetComponent<Image>().sprite;
+        SingleItemBuyOrigami.GetComponent<Image>().sprite = avatorCanvas[avatorId].transform.GetChild(1).gameObject.GetComponent<Image>().sprite;
         SingleItemBuyOrigami.GetComponent<Image>().color = Colors.ColorSetBase[CurrentAvatorColorId];
         SingleItemBuyOrigami.GetComponent<Image>().SetNativeSize();
 
         AvatarPurchasedAnim.SetActive(false);
-        AvatarPurchasedAnim.GetComponent<Image>().sprite = avatorCanvas[avatorIsNum].transform.GetChild(1).gameObject.GetComponent<Image>().sprite;
+        AvatarPurchasedAnim.GetComponent<Image>().sprite = avatorCanvas[avatorId].transform.GetChild(1).gameObject.GetComponent<Image>().sprite;
         AvatarPurchasedAnim.GetComponent<Image>().color = Colors.ColorSetBase[CurrentAvatorColorId];
         AvatarPurchasedAnim.GetComponent<Image>().SetNativeSize();
 
-        if (Settings.HorizontalFlipAvator[avatorIsNum] != 0)
+        if (Settings.HorizontalFlipAvator[avatorId] != 0)
         {
             AvatarPurchasedAnim.transform.parent.localScale = new Vector3(-1, 1, 1);
             SingleItemBuyOrigami.transform.parent.localScale = new Vector3(-1, 1, 1);
@@ -2345,7 +2345,7 @@ public class Game : MonoBehaviour
 
         SingleItemBuyCost.text = avatorCost.ToString();
 
-        lastUnlockingAvatorId = avatorIsNum;
+        lastUnlockingAvatorId = avatorId;
     }
 
     public void UIDoUnlockAvator()
@@ -2487,11 +2487,11 @@ public class Game : MonoBehaviour
                 if (player.Tail[x, y] > 0)
                 {
                     Place place = Map[x, y];
-                    float amIt = (r * 1f) / (float)player.Steps;
+                    float amount = (r * 1f) / (float)player.Steps;
 
                     if ((x >= _x1) && (x <= _x2) && (y >= _y1) && (y <= _y2))
                     {
-                        place.ZombieRenderedAmount = amIt * 10;
+                        place.ZombieRenderedAmount = amount * 10;
                         place.ZombieType = 2;
                         place.ZombieSkinId = player.TrailColorId;
                     }
@@ -2725,10 +2725,10 @@ public class Game : MonoBehaviour
             {
                 TestMap[x, y] = true;
 
-                points.Push(new Point(x + 1, y)); // Add up node into to stack
-                points.Push(new Point(x - 1, y)); // Down
-                points.Push(new Point(x, y + 1)); // Right
-                points.Push(new Point(x, y - 1)); // Left
+                points.Push(new Point(x + 1, y)); // Right
+                points.Push(new Point(x - 1, y)); // Left
+                points.Push(new Point(x, y + 1)); // Up
+                points.Push(new Point(x, y - 1)); // Down
 
                 // Update with new min and max values
                 if (x < xmin) xmin = x;
@@ -2822,10 +2822,10 @@ public class Game : MonoBehaviour
 
                     player.UpdateEdges(x, y);
 
-                    points.Push(new Point(x + 1, y)); // Add up node into to stack
-                    points.Push(new Point(x - 1, y)); // Down
-                    points.Push(new Point(x, y + 1)); // Right
-                    points.Push(new Point(x, y - 1)); // Left
+                    points.Push(new Point(x + 1, y)); // Right
+                    points.Push(new Point(x - 1, y)); // Left
+                    points.Push(new Point(x, y + 1)); // Up
+                    points.Push(new Point(x, y - 1)); // Down
 
                 }
             }
@@ -3491,14 +3491,14 @@ public class Game : MonoBehaviour
 
         if (mapPosX != player.PrevPrevPosition.X && mapPosY != player.PrevPrevPosition.Y)
         {
-            int prevX = player.PrevPrevPosition.X;
-            int prevY = player.PrevPrevPosition.Y;
-            int prevPrevX = player.PrevPosition.X;
+            int prevPrevX = player.PrevPrevPosition.X;
+            int prevPrevY = player.PrevPrevPosition.Y;
+            int prevX = player.PrevPosition.X;
             int cornerAngle = 0;
 
-            if (mapPosX > prevX && mapPosY < prevY)
+            if (mapPosX > prevPrevX && mapPosY < prevPrevY)
             {
-                if (mapPosX != prevPrevX)
+                if (mapPosX != prevX)
                 {
                     cornerAngle = 270;
                 }
@@ -3508,9 +3508,9 @@ public class Game : MonoBehaviour
                 }
             }
             else
-            if (mapPosX > prevX && mapPosY > prevY)
+            if (mapPosX > prevPrevX && mapPosY > prevPrevY)
             {
-                if (mapPosX != prevPrevX)
+                if (mapPosX != prevX)
                 {
                     cornerAngle = 180;
                 }
@@ -3520,9 +3520,9 @@ public class Game : MonoBehaviour
                 }
             }
             else
-            if (mapPosX < prevX && mapPosY < prevY)
+            if (mapPosX < prevPrevX && mapPosY < prevPrevY)
             {
-                if (mapPosX != prevPrevX)
+                if (mapPosX != prevX)
                 {
                     cornerAngle = 360;
                 }
@@ -3532,9 +3532,9 @@ public class Game : MonoBehaviour
                 }
             }
             else
-            if (mapPosX < prevX && mapPosY > prevY)
+            if (mapPosX < prevPrevX && mapPosY > prevPrevY)
             {
-                if (mapPosX != prevPrevX)
+                if (mapPosX != prevX)
                 {
                     cornerAngle = 90;
                 }
@@ -3553,14 +3553,14 @@ public class Game : MonoBehaviour
 
     bool IsFarFromLocal(int x, int y)
     {
-        int p1 = 4;
-        int p2 = 9;
+        int baseRange = 4;
+        int tailRange = 9;
 
         if (LocalPlayer.IsAlive)
         {
-            for (int j = x - p1; j <= x + p1; j++)
+            for (int j = x - baseRange; j <= x + baseRange; j++)
             {
-                for (int k = y - p1; k <= y + p1; k++)
+                for (int k = y - baseRange; k <= y + baseRange; k++)
                 {
                     if (Map[j, k].Owner == LocalPlayer)
                     {
@@ -3569,9 +3569,9 @@ public class Game : MonoBehaviour
                 }
             }
 
-            for (int j = x - p2; j <= x + p2; j++)
+            for (int j = x - tailRange; j <= x + tailRange; j++)
             {
-                for (int k = y - p2; k <= y + p2; k++)
+                for (int k = y - tailRange; k <= y + tailRange; k++)
                 {
                     if (j < 0 || k < 0 || j >= Settings.WorldSize || k >= Settings.WorldSize)
                     {
@@ -3733,17 +3733,17 @@ public class Game : MonoBehaviour
             return false;
         }
 
-        int xDelta = 1;
+        int halfSize = 1;
 
         if (player.IsLocal && StartingBigger)
         {
-            xDelta = 4;
+            halfSize = 4;
             StartingBigger = false;
         }
 
-        for (int k = point.X - xDelta; k <= point.X + xDelta; k++)
+        for (int k = point.X - halfSize; k <= point.X + halfSize; k++)
         {
-            for (int z = point.Y - xDelta; z <= point.Y + xDelta; z++)
+            for (int z = point.Y - halfSize; z <= point.Y + halfSize; z++)
             {
                 Map[k, z].Owner = player;
                 player.UpdateEdges(k, z);
@@ -3752,7 +3752,7 @@ public class Game : MonoBehaviour
 
         player.BoundsValid = true;
 
-        if (xDelta == 4)
+        if (halfSize == 4)
         {
             player.BlocksCaptured = 81;
         }
