@@ -77,7 +77,7 @@ public class Colors
 
     private static Color GetC(int r, int g, int b)
     {
-        return new Color((float)r / 255f, (float)g / 255f, (float)b / 255f);
+        return new Color(r / 255f, g / 255f, b / 255f);
     }
 
     private static Color StringToColor(string col)

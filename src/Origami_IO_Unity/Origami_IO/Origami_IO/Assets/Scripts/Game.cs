@@ -404,7 +404,7 @@ public class Game : MonoBehaviour
         QuadMesh = QuadPrefab.GetComponent<MeshFilter>().sharedMesh;
         QuadPrefab.SetActive(false);
 
-        GameObject Quad2Prefab = GameObject.Find("Quad125");
+        Quad2Prefab = GameObject.Find("Quad125");
         Quad2Prefab.SetActive(false);
 
         SquareTexture = SquarePrefab.GetComponent<SpriteRenderer>().sprite.texture;
@@ -692,9 +692,6 @@ public class Game : MonoBehaviour
 
     public void HandleRewardBasedVideoRewarded(object sender, Reward args)
     {
-        string type = args.Type;
-        double amount = args.Amount;
-
         float duration = Mathf.Round(Time.time - rewardStartTime);
         PostIndicator(Events.Rewarded, duration.ToString());
 
@@ -1084,7 +1081,7 @@ public class Game : MonoBehaviour
                 DeviceId = DeviceId.Substring(0, 255);
             }
         }
-        catch (System.Exception e)
+        catch (System.Exception)
         {
             Debug.Log("oops12");
         }
@@ -2487,7 +2484,7 @@ public class Game : MonoBehaviour
                 if (player.Tail[x, y] > 0)
                 {
                     Place place = Map[x, y];
-                    float amount = (r * 1f) / (float)player.Steps;
+                    float amount = (float)r / player.Steps;
 
                     if ((x >= _x1) && (x <= _x2) && (y >= _y1) && (y <= _y2))
                     {
@@ -2829,7 +2826,7 @@ public class Game : MonoBehaviour
 
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 Debug.Log("ooops3");
                 break;
@@ -3866,7 +3863,7 @@ public class Game : MonoBehaviour
             player.Name = LocalName;
 
             ScorePencilLocalImage.color = Colors.PlayerSet[player.FaceColorId];
-            ScorePencilLocalImage.GetComponent<Image>().sprite = SmallOrigamis[player.FaceId];
+            ScorePencilLocalImage.sprite = SmallOrigamis[player.FaceId];
             ScorePencilLocal.GetComponent<Image>().SetNativeSize();
 
             for (int k = 0; k < Settings.WorldSize; k++)
@@ -3922,7 +3919,7 @@ public class Game : MonoBehaviour
                 LocalNameObject.text = Settings.DefNicknameShown;
             }
 
-            LocalNameObject.GetComponent<Text>().color = Colors.ShadowSet[player.TrailColorId];
+            LocalNameObject.color = Colors.ShadowSet[player.TrailColorId];
         }
         else
         {
@@ -3947,7 +3944,7 @@ public class Game : MonoBehaviour
         Players[0] = LocalPlayer;
 
         LocalPlayer.IsLocal = true;
-        LocalPlayer.NameText = Instantiate(NamePrefab) as GameObject;
+        LocalPlayer.NameText = Instantiate(NamePrefab);
 
         SortedPlayers[0] = LocalPlayer;
 
@@ -3966,7 +3963,7 @@ public class Game : MonoBehaviour
             player.PlayerId = i + 1;
             player.GroupId = (player.PlayerId % Settings.GroupsCount);
 
-            player.NameText = Instantiate(NamePrefab) as GameObject;
+            player.NameText = Instantiate(NamePrefab);
 
             SortedPlayers[i] = player;
 
@@ -5265,8 +5262,8 @@ public class Game : MonoBehaviour
                 }
                 else
                 {
-                    Vector2 p1 = (Vector2)Camera.main.ScreenToWorldPoint(new Vector3(pos.x, pos.y, Camera.main.nearClipPlane));
-                    Vector2 p2 = (Vector2)Camera.main.ScreenToWorldPoint(new Vector3(startPos.x, startPos.y, Camera.main.nearClipPlane));
+                    Vector2 p1 = Camera.main.ScreenToWorldPoint(new Vector3(pos.x, pos.y, Camera.main.nearClipPlane));
+                    Vector2 p2 = Camera.main.ScreenToWorldPoint(new Vector3(startPos.x, startPos.y, Camera.main.nearClipPlane));
 
                     if (ControlType == 0)
                     {
@@ -5327,7 +5324,7 @@ public class Game : MonoBehaviour
 
         if (ControlType == 5)
         {
-            Vector2 p1 = (Vector2)Camera.main.ScreenToWorldPoint(new Vector3(pos.x, pos.y, Camera.main.nearClipPlane));
+            Vector2 p1 = Camera.main.ScreenToWorldPoint(new Vector3(pos.x, pos.y, Camera.main.nearClipPlane));
             Vector2 p2 = LocalPlayer.WorldPosition;
 
             float rangeToTurn = 0.15f;
@@ -5444,8 +5441,8 @@ public class Game : MonoBehaviour
             {
                 if (Map[k, z].Owner == player)
                 {
-                    float diffX = Math.Abs(player.MapPosition.X - (k));
-                    float diffY = Math.Abs(player.MapPosition.Y - (z));
+                    float diffX = Math.Abs(player.MapPosition.X - k);
+                    float diffY = Math.Abs(player.MapPosition.Y - z);
 
                     float diff = diffX + diffY;
 
