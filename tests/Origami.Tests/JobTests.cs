@@ -6,11 +6,11 @@ using GooglePlayGames;
 using UnityEngine;
 using Xunit;
 
-// One test a job (J1-J25 of GAPS.md)
+// One test for each thing the game lets a player do
 public class JobTests : Session
 {
     [Fact]
-    public void J01_StartShowsTheTitleWhileBotsPlay()
+    public void StartShowsTheTitleWhileBotsPlay()
     {
         PlayerPrefs.SetFloat("bestscore", 7.5f);
         Start();
@@ -27,7 +27,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J02_ARoundSpawnsTheLocalPlayerOnA3x3Base()
+    public void ARoundSpawnsTheLocalPlayerOnA3x3Base()
     {
         Start();
         StartRound();
@@ -44,7 +44,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J03_SteeringTurnsButNeverBackOnItself()
+    public void SteeringTurnsButNeverBackOnItself()
     {
         Start();
         StartRound();
@@ -61,7 +61,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J04_ALoopBackIntoTheBaseCapturesTheAreaItCloses()
+    public void ALoopBackIntoTheBaseCapturesTheAreaItCloses()
     {
         Start();
         StartRound();
@@ -74,7 +74,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J05_TouchControlsSteer()
+    public void TouchControlsSteer()
     {
         Start();
         StartRound();
@@ -102,7 +102,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J06_DeathShowsTheScoreAndTheCoinsEarned()
+    public void DeathShowsTheScoreAndTheCoinsEarned()
     {
         Start();
         StartRound();
@@ -117,7 +117,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J07_CuttingABotsTailKillsItAndEarnsCoins()
+    public void CuttingABotsTailKillsItAndEarnsCoins()
     {
         Start();
         StartRound();
@@ -146,7 +146,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J08_BotsLoopAttackStealAndRunHome()
+    public void BotsLoopAttackStealAndRunHome()
     {
         PlayerPrefs.SetInt("games", 6);
         PlayerPrefs.SetInt("joystick", 0);
@@ -177,7 +177,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J09_FlyingCoinsAddTheCoinsEarnedToTheWallet()
+    public void FlyingCoinsAddTheCoinsEarnedToTheWallet()
     {
         Start();
         StartRound();
@@ -192,7 +192,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J10_AControlMustBePickedBeforeOkAndARoundShowsIt()
+    public void AControlMustBePickedBeforeOkAndARoundShowsIt()
     {
         Start();
         Do("UIShowControlSelection");
@@ -214,7 +214,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J11_TheFirstRoundOpensHelpThenAsksForControls()
+    public void TheFirstRoundOpensHelpThenAsksForControls()
     {
         Start();
         Do("UIStartTournament");
@@ -228,7 +228,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J12_ChosenSkinsAreSavedAndUsedByTheNextRound()
+    public void ChosenSkinsAreSavedAndUsedByTheNextRound()
     {
         PlayerPrefs.SetString("avators", "0,0,0,1,1,0,0,0,0");
         Start();
@@ -252,7 +252,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J13_CoinsUnlockAnAvatarOnce()
+    public void CoinsUnlockAnAvatarOnce()
     {
         PlayerPrefs.SetInt("coins", 1000);
         Start();
@@ -274,7 +274,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J14_TheStoreShowsFallbackPricesAndBuysThroughIap()
+    public void TheStoreShowsFallbackPricesAndBuysThroughIap()
     {
         Start();
         Do("UIOpenStore");
@@ -290,7 +290,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J15_ARewardedVideoStartsARoundOnA9x9Base()
+    public void ARewardedVideoStartsARoundOnA9x9Base()
     {
         PlayerPrefs.SetInt("games", 1);
         Start();
@@ -311,7 +311,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J16_AnInterstitialFollowsARound()
+    public void AnInterstitialFollowsARound()
     {
         Start();
         StartRound();
@@ -322,7 +322,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J17_TheRateDialogAndMenusSaveTheAnswer()
+    public void TheRateDialogAndMenusSaveTheAnswer()
     {
         PlayerPrefs.SetInt("games", 5);
         PlayerPrefs.SetFloat("sumtime", 1000);
@@ -343,7 +343,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J18_TheBackKeyClosesScreensThenAsksToQuit()
+    public void TheBackKeyClosesScreensThenAsksToQuit()
     {
         Start();
         Do("UIOpenStore", "key Escape");
@@ -372,7 +372,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J19_PlayGamesGetsScoresAndAchievementsAndShowsTheLeaderboard()
+    public void PlayGamesGetsScoresAndAchievementsAndShowsTheLeaderboard()
     {
         PlayerPrefs.SetInt("games", 1);
         Start(bots: false);
@@ -408,7 +408,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J20_TheNicknameIsSavedAndShown()
+    public void TheNicknameIsSavedAndShown()
     {
         Start();
         Do("type LocalNameText Bob");
@@ -420,7 +420,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J21_EachGameModeKeepsItsBestScore()
+    public void EachGameModeKeepsItsBestScore()
     {
         PlayerPrefs.SetFloat("bestscore", 12.5f);
         Start();
@@ -438,7 +438,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J22_OwningTheWholeMapWins()
+    public void OwningTheWholeMapWins()
     {
         Start(bots: false);
         StartRound();
@@ -459,7 +459,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J23_TheFpsOverlayShowsTheFrameTime()
+    public void TheFpsOverlayShowsTheFrameTime()
     {
         Start();
         Frames(120);
@@ -467,7 +467,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J24_Avatar8PlaysItsAnimationBeforeTheRound()
+    public void Avatar8PlaysItsAnimationBeforeTheRound()
     {
         PlayerPrefs.SetInt("games", 1);
         PlayerPrefs.SetInt("avator", 8);
@@ -490,7 +490,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J25_WhatIsSavedSurvivesARestart()
+    public void WhatIsSavedSurvivesARestart()
     {
         string folder = Directory.CreateTempSubdirectory().FullName;
         string first = RunHost(folder, "type LocalNameText Bob", "UIShowControlSelection", "UIPointSelected", "UIHideControlSelection",
